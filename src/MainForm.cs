@@ -229,8 +229,9 @@ public class MainForm : Form
         var top = new Panel { Dock = DockStyle.Top, Height = 108, BackColor = BG, Padding = new Padding(16, 10, 16, 0) };
         presets.Dock = DockStyle.Top; presets.Height = 40; presets.FlowDirection = FlowDirection.LeftToRight;
         presets.BackColor = BG;
-        // The first three characters of the system folder path are its drive root, such as C:\.
-        AddPreset("This PC (C:\\)", Environment.GetFolderPath(Environment.SpecialFolder.System).Substring(0, 3));
+        // The root of the system folder's drive, such as C:\. The system folder is empty under Mono,
+        // and the separator added before taking the root makes that "/".
+        AddPreset("This PC (C:\\)", Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar));
         AddPreset("Downloads", KnownFolder("Downloads"));
         AddPreset("Documents", Environment.GetFolderPath(Environment.SpecialFolder.Personal));
         AddPreset("Pictures", Environment.GetFolderPath(Environment.SpecialFolder.MyPictures));
@@ -382,8 +383,11 @@ public class MainForm : Form
             try { Process.Start("explorer.exe", n.IsFile ? "/select,\"" + n.Path + "\"" : "\"" + n.Path + "\""); } catch { }
             return;
         }
-        // Left-click zooms only into folders that have children; files and empty folders do
-        // nothing.
+        // Every folder is drawn over by its children, so the block under the cursor is nearly
+        // always a file or an empty folder: a left-click then zooms into the folder just below the
+        // zoom root that holds it. Left-click zooms only into folders that have children.
+        if (e.Button == MouseButtons.Left && n.Children.Count == 0)
+            n = zoomRoot.Children.FirstOrDefault(c => c.Children.Count > 0 && rectFor.ContainsKey(c) && rectFor[c].Contains(e.Location)) ?? n;
         if (e.Button == MouseButtons.Left && !n.IsFile && n.Children.Count > 0) {
             zoomRoot = n; crumbs.Add(n); RebuildCrumbs(); treemap.Invalidate();
         }
