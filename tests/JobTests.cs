@@ -65,10 +65,13 @@ public class JobTests
     [Fact]
     public void DemoStart_ScansTheGivenFolderOnceShown() {
         string dir = Tree(), status = null, scanned = null;
+        var sw = Stopwatch.StartNew();
+        // The window is closed once the scan is done, or after 30 seconds without one.
         EventHandler idle = (s, e) => {
             var f = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
-            if (f == null || status != null || Field<ScopeNode>(f, "root") == null) return;
-            status = Field<Label>(f, "lblStatus").Text; scanned = Field<ScopeNode>(f, "root").Path; f.Close();
+            var root = f == null ? null : Field<ScopeNode>(f, "root");
+            if (f == null || status != null || (root == null && sw.Elapsed.TotalSeconds < 30)) return;
+            status = Field<Label>(f, "lblStatus").Text; scanned = root == null ? null : root.Path; f.Close();
         };
         Application.Idle += idle;
         try { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--demo", dir } }); }
