@@ -72,6 +72,7 @@ public class MainForm : Form
     ScopeNode hover;
     ScanProgress prog;
     System.Windows.Forms.Timer progTimer;
+    Font progFont = new Font("Segoe UI", 8.5f);
     Stopwatch scanSw;
 
     // scan page (also holds the progress line)
@@ -275,9 +276,12 @@ public class MainForm : Form
             // Long paths keep their last 90 characters, the most specific part, with a leading
             // ellipsis.
             if (cur != null && cur.Length > 90) cur = "…" + cur.Substring(cur.Length - 90);
+            // The replaced labels are disposed and every tick shares one font, so that a long scan
+            // doesn't run out of window and GDI handles.
+            foreach (var old in crumbBar.Controls.Cast<Control>().ToList()) old.Dispose();
             crumbBar.Controls.Clear();
             var cl = new Label { Text = "🔎 " + cur, ForeColor = DIM, AutoSize = true,
-                                 Location = new Point(10, 8), Font = new Font("Segoe UI", 8.5f) };
+                                 Location = new Point(10, 8), Font = progFont };
             crumbBar.Controls.Add(cl);
         };
 
@@ -480,9 +484,10 @@ public class MainForm : Form
             if (r.Width > 46 && r.Height > 20) {
                 string label = n.Name;
                 if (r.Height > 38) label = label + "\n" + Fmt(n.Size);
-                TextRenderer.DrawText(g, label, new Font("Segoe UI", r.Width > 120 ? 8.5f : 7.5f),
-                    new Rectangle(r.X + 4, r.Y + 3, r.Width - 8, r.Height - 6), Color.FromArgb(240, 240, 240),
-                    TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak);
+                using (var font = new Font("Segoe UI", r.Width > 120 ? 8.5f : 7.5f))
+                    TextRenderer.DrawText(g, label, font,
+                        new Rectangle(r.X + 4, r.Y + 3, r.Width - 8, r.Height - 6), Color.FromArgb(240, 240, 240),
+                        TextFormatFlags.EndEllipsis | TextFormatFlags.WordBreak);
             }
         }
         if (!n.IsFile) foreach (var c in n.Children) DrawNode(g, c, depth + 1);

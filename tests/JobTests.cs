@@ -91,6 +91,15 @@ public class JobTests
             Assert.Equal(new[] { "big.bin", "mid.iso", "pic.jpg", "small.txt" }, big.Select(i => i.Text));
             Assert.Equal(Path.Combine(dir, "a", "b"), big[1].SubItems[2].Text);
 
+            // Each progress tick replaces the path label; the one it replaces is disposed.
+            var crumbBar = Field<Panel>(f, "crumbBar");
+            var tick = typeof(System.Windows.Forms.Timer).GetMethod("OnTick", ANY);
+            tick.Invoke(Field<System.Windows.Forms.Timer>(f, "progTimer"), new object[] { EventArgs.Empty });
+            var shown = crumbBar.Controls.OfType<Label>().Single();
+            tick.Invoke(Field<System.Windows.Forms.Timer>(f, "progTimer"), new object[] { EventArgs.Empty });
+            Assert.True(shown.IsDisposed);
+            Assert.Same(shown.Font, crumbBar.Controls.OfType<Label>().Single().Font);
+
             // Hover names the block under the cursor; a click on it zooms into its folder "a".
             var treemap = Field<Panel>(f, "treemap"); treemap.Refresh();
             var rects = Field<Dictionary<ScopeNode, Rectangle>>(f, "rectFor");
