@@ -576,7 +576,7 @@ public class MainForm : Form
             var it = new ListViewItem(row.Item1);
             it.SubItems.Add((row.Item2 >= 0 ? "+" : "−") + Fmt(Math.Abs(row.Item2)));
             it.SubItems.Add(Fmt(row.Item3));
-            it.ForeColor = row.Item2 >= 0 ? Color.FromArgb(253, 186, 116) : GOOD;
+            it.ForeColor = row.Item2 >= 0 ? ACCENT2 : GOOD;
             lvChanges.Items.Add(it);
         }
         if (rows.Count == 0) lblChanges.Text = "Compared to the previous scan: nothing grew or shrank by more than 4 MB.";
