@@ -445,7 +445,7 @@ public class MainForm : Form
         double totalArea = Area(rect);
         // Each child's share of the pixel area matches its share of the total size. Example: a
         // child holding a quarter of the bytes in a 400x200 rectangle gets 20000 square pixels.
-        foreach (var c in kids) tmpArea[c] = (double)c.Size / total * totalArea;
+        foreach (var c in kids) tmpArea[c] = c.Size / total * totalArea;
         var row = new List<ScopeNode>();
         int i = 0; RectangleF bounds = rect;
         while (i < kids.Count) {
@@ -459,7 +459,7 @@ public class MainForm : Form
         if (row.Count > 0) LayoutRow(row, bounds);
         // Only children whose rounded rectangle is wider and taller than 2 px are laid out
         // further; smaller ones stay as a single block.
-        foreach (var c in kids) { RectangleF cr = rectFor.ContainsKey(c) ? (RectangleF)rectFor[c] : RectangleF.Empty; if (cr.Width > 2 && cr.Height > 2) LayoutNode(c, cr); }
+        foreach (var c in kids) { RectangleF cr = rectFor.ContainsKey(c) ? rectFor[c] : RectangleF.Empty; if (cr.Width > 2 && cr.Height > 2) LayoutNode(c, cr); }
     }
     void DrawNode(Graphics g, ScopeNode n, int depth) {
         Rectangle r;
