@@ -328,7 +328,6 @@ public class MainForm : Form
         btnScan.Text = "Scanning…"; btnScan.Enabled = false;
         lblStatus.Text = "Scanning " + path + " …";
         Log("Scanning " + path + " …");
-        var sw = scanSw;
         // The scan runs on a pool thread; everything that touches controls goes through
         // BeginInvoke back to the UI thread.
         ThreadPool.QueueUserWorkItem(_ => {
@@ -347,7 +346,7 @@ public class MainForm : Form
                 RebuildCrumbs(); treemap.Invalidate();
                 var big = Scanner.BigFiles(r, 1).FirstOrDefault();
                 lblStatus.Text = "Done — " + Fmt(r.Size) + " across " + CountFiles(r) + " files in " +
-                                 sw.Elapsed.TotalSeconds.ToString("0.0") + "s";
+                                 scanSw.Elapsed.TotalSeconds.ToString("0.0") + "s";
                 Log("Done: " + Fmt(r.Size) + " total. Biggest file: " +
                     (big == null ? "—" : big.Name + " (" + Fmt(big.Size) + ")"));
                 Log("Click any block to zoom in. Right-click opens it in Explorer.");
