@@ -261,13 +261,13 @@ public class MainForm : Form
         crumbBar.Dock = DockStyle.Top; crumbBar.Height = 34; crumbBar.BackColor = BG;
         scanPage.Controls.Add(crumbBar);
 
-        // real progress bar under the crumbs while scanning
+        // The progress bar under the crumbs, shown only while scanning.
         progBar.Dock = DockStyle.Top; progBar.Height = 6; progBar.Visible = false;
         scanPage.Controls.Add(progBar);
         progTimer = new System.Windows.Forms.Timer { Interval = 200 };
         // The status and the current path are polled every 200 ms rather than pushed, so the
         // worker never touches controls.
-        progTimer.Tick += (s2, e2) => {
+        progTimer.Tick += (s, e) => {
             if (prog == null) return;
             var el = scanSw.Elapsed;
             lblStatus.Text = string.Format("Scanning — {0:N0} files · {1} found · {2}:{3:D2} elapsed",
