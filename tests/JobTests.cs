@@ -111,7 +111,7 @@ public class JobTests
             var crumbs = Field<List<ScopeNode>>(f, "crumbs");
             Assert.Equal(new[] { Path.GetFileName(dir), "a" }, crumbs.Select(n => n.Name));
             Assert.Same(crumbs[1], Field<ScopeNode>(f, "zoomRoot"));
-            Field<Panel>(f, "crumbBar").Controls.OfType<Button>().First().PerformClick();
+            crumbBar.Controls.OfType<Button>().First().PerformClick();
             Assert.Same(Field<ScopeNode>(f, "root"), Field<ScopeNode>(f, "zoomRoot"));
             Assert.Single(Field<List<ScopeNode>>(f, "crumbs"));
 
